@@ -1,7 +1,4 @@
 using System.Web.Script.Serialization;
-using KD.SDK;
-using KD.SDK.Events;
-using KD.SDK.Unmanaged;
 
 namespace PelriZo.InSitu
 {
