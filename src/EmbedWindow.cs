@@ -66,7 +66,7 @@ namespace PelriZo.InSitu
             ShowInTaskbar = true;
             // Setting ClientSize before Location matters: the centring uses the outer Width and
             // Height that result from it.
-            ClientSize = Fit(available.Size, DeviceDpi / 96.0);
+            ClientSize = Fit(available.Size, Graphics.FromHwnd(IntPtr.Zero).DpiX / 96.0);
             Location = new Point(
                 available.X + (available.Width - Width) / 2,
                 available.Y + (available.Height - Height) / 2);
