@@ -15,7 +15,7 @@ namespace KD.SDK2
         }
 
         /// <summary>The current view.</summary>
-        public View_ View { get; set; }
+        public View_ View { get; private set; }
 
         /// <summary>Renders the view to a PNG file, or to a JPEG at the given quality, by the file name's extension.</summary>
         public void ExportImage(string filename, int width, int height, bool transparent, string backgroundColor, int jpegQuality, int antialiasing)
