@@ -14,7 +14,6 @@ namespace KD.SDK2
             View = new View_ { WidthInPixels = viewWidthInPixels, HeightInPixels = viewHeightInPixels };
         }
 
-        /// <summary>The current view.</summary>
         public View_ View { get; private set; }
 
         /// <summary>Renders the view to a PNG file, or to a JPEG at the given quality, by the file name's extension.</summary>
