@@ -47,7 +47,7 @@ namespace PelriZo.InSitu
                 string method = rawMethod as string;
                 if (string.IsNullOrEmpty(method))
                 {
-                    throw new BridgeException("invalid_args");
+                    throw new BridgeException(BridgeErrorCode.InvalidArguments);
                 }
 
                 object rawArguments;
@@ -89,7 +89,7 @@ namespace PelriZo.InSitu
                 case CloseWindowMethod:
                     return null;
                 default:
-                    throw new BridgeException("unknown_method");
+                    throw new BridgeException(BridgeErrorCode.UnknownMethod);
             }
         }
 
@@ -108,7 +108,7 @@ namespace PelriZo.InSitu
         {
             if (dataUrl == null)
             {
-                throw new BridgeException("invalid_args");
+                throw new BridgeException(BridgeErrorCode.InvalidArguments);
             }
 
             string mediaType;
@@ -121,7 +121,7 @@ namespace PelriZo.InSitu
             catch (Exception exception)
             {
                 // Any decode failure, including an empty payload, is reported as invalid_data_url.
-                throw new BridgeException("invalid_data_url", exception);
+                throw new BridgeException(BridgeErrorCode.InvalidDataUrl, exception);
             }
             // Unrecognised media types fall back to ".jpg"; the bytes are written unchanged
             // whatever the extension.
@@ -149,7 +149,7 @@ namespace PelriZo.InSitu
                 }
                 catch (Exception exception)
                 {
-                    throw new BridgeException("save_failed", exception);
+                    throw new BridgeException(BridgeErrorCode.SaveFailed, exception);
                 }
                 return true;
             }
@@ -159,7 +159,7 @@ namespace PelriZo.InSitu
         {
             if (url == null)
             {
-                throw new BridgeException("invalid_args");
+                throw new BridgeException(BridgeErrorCode.InvalidArguments);
             }
 
             Uri target;
@@ -167,7 +167,7 @@ namespace PelriZo.InSitu
             // invalid_url.
             if (!SystemBrowser.TryParseAllowedAddress(url, out target))
             {
-                throw new BridgeException("invalid_url");
+                throw new BridgeException(BridgeErrorCode.InvalidUrl);
             }
 
             SystemBrowser.Open(target);
@@ -201,7 +201,7 @@ namespace PelriZo.InSitu
         private static string CodeFor(Exception exception)
         {
             BridgeException bridgeException = exception as BridgeException;
-            return bridgeException == null ? "internal_error" : bridgeException.Code;
+            return bridgeException == null ? BridgeErrorCode.InternalError : bridgeException.Code;
         }
 
         internal static string BuildFileName(string suggestedName, string extension)

@@ -97,7 +97,7 @@ namespace PelriZo.InSitu
             }
 
             // Even JPEG 85 exceeded MaxBytes; the page receives capture_too_large.
-            throw new BridgeException("capture_too_large");
+            throw new BridgeException(BridgeErrorCode.CaptureTooLarge);
         }
 
         private static void ReportFallback(Attempt attempt, int byteCount)
@@ -119,12 +119,12 @@ namespace PelriZo.InSitu
             }
             catch (Exception exception)
             {
-                throw new BridgeException("no_active_model", exception);
+                throw new BridgeException(BridgeErrorCode.NoActiveModel, exception);
             }
 
             if (scene == null)
             {
-                throw new BridgeException("no_active_model");
+                throw new BridgeException(BridgeErrorCode.NoActiveModel);
             }
             return scene;
         }
@@ -136,7 +136,7 @@ namespace PelriZo.InSitu
                 Scene.View_ view = scene.View;
                 if (view == null)
                 {
-                    throw new BridgeException("no_active_view");
+                    throw new BridgeException(BridgeErrorCode.NoActiveView);
                 }
                 viewWidth = view.WidthInPixels;
                 viewHeight = view.HeightInPixels;
@@ -148,14 +148,14 @@ namespace PelriZo.InSitu
             }
             catch (Exception exception)
             {
-                throw new BridgeException("no_active_view", exception);
+                throw new BridgeException(BridgeErrorCode.NoActiveView, exception);
             }
 
             // A minimised or collapsed view can report zero size, which would make the ratio
             // meaningless.
             if (viewWidth <= 0 || viewHeight <= 0)
             {
-                throw new BridgeException("no_active_view");
+                throw new BridgeException(BridgeErrorCode.NoActiveView);
             }
         }
 
@@ -173,7 +173,7 @@ namespace PelriZo.InSitu
                 // as a tiny image.
                 if (bytes.Length == 0)
                 {
-                    throw new BridgeException("capture_failed");
+                    throw new BridgeException(BridgeErrorCode.CaptureFailed);
                 }
                 return bytes;
             }
@@ -183,7 +183,7 @@ namespace PelriZo.InSitu
             }
             catch (Exception exception)
             {
-                throw new BridgeException("capture_failed", exception);
+                throw new BridgeException(BridgeErrorCode.CaptureFailed, exception);
             }
             finally
             {
