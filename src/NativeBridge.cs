@@ -113,7 +113,6 @@ namespace PelriZo.InSitu
 
             string mediaType;
             byte[] content;
-            string extension;
             try
             {
                 content = DataUrl.DecodeImage(dataUrl, out mediaType);
@@ -125,7 +124,7 @@ namespace PelriZo.InSitu
             }
             // Unrecognised media types fall back to ".jpg"; the bytes are written unchanged
             // whatever the extension.
-            extension = ExtensionFor(mediaType);
+            string extension = ExtensionFor(mediaType);
 
             using (SaveFileDialog dialog = new SaveFileDialog())
             {
