@@ -16,9 +16,6 @@ namespace PelriZo.InSitu
         /// <summary>Identifies this host application to the server.</summary>
         public const string HOST = "insitu";
 
-        /// <summary>
-        /// Read nowhere in these files.
-        /// </summary>
         public const bool DEV_MODE = false;
 
         public static string Version
