@@ -21,8 +21,8 @@ namespace PelriZo.InSitu
         /// <summary>Parses an absolute http(s) URL.</summary>
         public static bool TryParseWebAddress(string url, out Uri uri)
         {
-            // Relative strings fail TryCreate, so uri is false-returned even if its text looks
-            // like a path.
+            // Relative strings fail TryCreate, so false is returned even if the text looks like a
+            // path.
             return Uri.TryCreate(url, UriKind.Absolute, out uri) && IsWebAddress(uri);
         }
 
@@ -52,7 +52,7 @@ namespace PelriZo.InSitu
                 host = host.Substring(0, host.Length - 1);
             }
 
-            return host == AllowedExternalHost || host.EndsWith(".pelrizo.com", StringComparison.Ordinal);
+            return host == AllowedExternalHost || host.EndsWith("." + AllowedExternalHost, StringComparison.Ordinal);
         }
 
         /// <summary>Opens an absolute http(s) address in the system's default browser. Rejects other schemes.</summary>
