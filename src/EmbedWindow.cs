@@ -53,7 +53,7 @@ namespace PelriZo.InSitu
 
         private EmbedWindow()
         {
-            Text = "PelriZo";
+            Text = NativeStrings.ProductName;
             Icon = LoadProductIcon();
 
             // Uses the display under the cursor, so the window opens on the monitor the user is
